@@ -15,13 +15,18 @@ namespace UpdateInstaller.Tests
         private const string ProductGuid = "{0B1C2D3E-4F50-6172-8394-A5B6C7D8E9F0}";
         private const string MsiexecLog = "/msiexec.log";
         private static readonly string ServiceFile = Path.Combine(Application.StartupPath, "services", "BackupChain Service");
+        private static readonly string DownloadedMsi = Application.StartupPath + "\\BackupChainSetup.msi";
 
-        public UpdateFormTests()
+        static UpdateFormTests()
         {
             // The test host is the running program here: the 7za.exe stand-in goes beside it, as the build puts it beside UpdateInstaller.exe.
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7za.exe"), Path.Combine(Application.StartupPath, "7za.exe"), true);
+        }
+
+        public UpdateFormTests()
+        {
             File.Delete(MsiexecLog);
-            File.Delete(Application.StartupPath + "\\BackupChainSetup.msi");
+            File.Delete(DownloadedMsi);
             File.Delete(Application.StartupPath + "\\BackupChainSetup.zip");
             Directory.CreateDirectory(Path.GetDirectoryName(ServiceFile));
             File.WriteAllText(ServiceFile, "Running");
@@ -68,7 +73,7 @@ namespace UpdateInstaller.Tests
             List<string> seen = Run(new[] { url }, "Step1NextButton");
 
             Assert.Contains(seen, text => text.Contains("needs to be started by the BackupChain Monitor"));
-            Assert.False(File.Exists(Application.StartupPath + "\\BackupChainSetup.msi"));
+            Assert.False(File.Exists(DownloadedMsi));
         }
 
         [Fact]
@@ -81,7 +86,7 @@ namespace UpdateInstaller.Tests
             Assert.Contains("BackupChain was updated successfully!", seen);
             Assert.Equal(0, exitCode);
             Assert.Equal("Stopped", File.ReadAllText(ServiceFile));
-            Assert.Equal(new[] { "/quiet /uninstall " + ProductGuid, "/quiet /i " + Application.StartupPath + "\\BackupChainSetup.msi" }, File.ReadAllLines(MsiexecLog));
+            Assert.Equal(new[] { "/quiet /uninstall " + ProductGuid, "/quiet /i " + DownloadedMsi }, File.ReadAllLines(MsiexecLog));
             Assert.NotEmpty(Process.GetProcessesByName("BackupChain"));
         }
 
@@ -117,7 +122,7 @@ namespace UpdateInstaller.Tests
             List<string> seen = Run(new[] { ProductGuid, url }, "Step1NextButton");
 
             Assert.Contains(seen, text => text.Contains("The BackupChain Monitor Application is currently running"));
-            Assert.False(File.Exists(Application.StartupPath + "\\BackupChainSetup.msi"));
+            Assert.False(File.Exists(DownloadedMsi));
         }
 
         [Fact]
