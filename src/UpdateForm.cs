@@ -135,7 +135,11 @@ namespace UpdateInstaller
                                     Application.DoEvents();
                                     Process UninstallProcess = Process.Start(Environment.SystemDirectory + "\\msiexec.exe", "/quiet /uninstall \"" + CurrentProductGuid.Replace("\"", "") + "\"");
                                     UninstallProcess.WaitForExit(300000);
-                                    UninstalledSuccessfully = UninstallProcess.ExitCode == 0;
+                                    UninstalledSuccessfully = UninstallProcess.ExitCode == 0 || UninstallProcess.ExitCode == 3010;
+                                    if (!UninstalledSuccessfully)
+                                    {
+                                        throw new Exception("msiexec exited with code " + UninstallProcess.ExitCode);
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
@@ -179,13 +183,17 @@ namespace UpdateInstaller
                                     }
 
                                     InstallerProcess.WaitForExit(600000);
-                                    if (InstallerProcess.ExitCode == 0)
+                                    if (InstallerProcess.ExitCode == 0 || InstallerProcess.ExitCode == 3010)
                                     {
                                         RadMessageBox.Show(this, "BackupChain was updated successfully!", "Success:", MessageBoxButtons.OK, RadMessageIcon.Info);
                                         Process.Start(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\LorreTia Inc\\BackupChain\\BackupChain.exe");
                                         System.Threading.Thread.Sleep(1000);
                                         Environment.ExitCode = 0;
                                         this.Close();
+                                    }
+                                    else
+                                    {
+                                        throw new Exception("the setup exited with code " + InstallerProcess.ExitCode);
                                     }
                                 }
                                 catch (Exception ex)

@@ -93,14 +93,8 @@ namespace UpdateInstaller.Tests
         [Fact]
         public void NextUpdatesFromAZip()
         {
-            string setup = Path.Combine(Path.GetTempPath(), "BackupChainSetup.exe");
-            string zip = Path.Combine(Path.GetTempPath(), "BackupChainSetup.zip");
-            File.WriteAllText(setup, "#!/bin/sh\necho \"$*\" > \"$0.args\"\n");
-            File.Delete(zip);
             File.Delete(Path.Combine(Application.StartupPath, "BackupChainSetup.exe.args"));
-            Process.Start("chmod", "+x \"" + setup + "\"").WaitForExit();
-            Process.Start("7za", "a \"" + zip + "\" \"" + setup + "\"").WaitForExit();
-            string url = Serve("BackupChainSetup.zip", File.ReadAllBytes(zip));
+            string url = ServeZip("#!/bin/sh\necho \"$*\" > \"$0.args\"\n");
 
             List<string> seen = Run(new[] { ProductGuid, url }, "Step1NextButton");
 
@@ -148,6 +142,26 @@ namespace UpdateInstaller.Tests
             Assert.False(File.Exists(MsiexecLog));
         }
 
+        [Fact]
+        public void NextShowsTheErrorWhenMsiexecOrTheSetupFails()
+        {
+            string url = Serve("BackupChainSetup.msi", new byte[] { 1 });
+
+            List<string> seen = Run(new[] { "BackupChain", url }, "Step1NextButton");
+
+            Assert.Contains(seen, text => text.StartsWith("The previous instance of BackupChain could not be uninstalled!"));
+            Assert.Equal(new[] { "/quiet /uninstall BackupChain" }, File.ReadAllLines(MsiexecLog));
+
+            listener.Close();
+            url = ServeZip("#!/bin/sh\nexit 1\n");
+
+            seen = Run(new[] { ProductGuid, url }, "Step1NextButton");
+
+            Assert.Contains(seen, text => text.StartsWith("BackupChain could not be installed!"));
+            Assert.DoesNotContain("BackupChain was updated successfully!", seen);
+            Assert.Empty(Process.GetProcessesByName("BackupChain"));
+        }
+
         private int exitCode;
         private HttpListener listener;
 
@@ -164,6 +178,18 @@ namespace UpdateInstaller.Tests
                 task.Result.Response.Close();
             });
             return "http://127.0.0.1:18080/" + name;
+        }
+
+        // Serves a zip that holds BackupChainSetup.exe with the given shell script.
+        private string ServeZip(string script)
+        {
+            string setup = Path.Combine(Path.GetTempPath(), "BackupChainSetup.exe");
+            string zip = Path.Combine(Path.GetTempPath(), "BackupChainSetup.zip");
+            File.WriteAllText(setup, script);
+            File.Delete(zip);
+            Process.Start("chmod", "+x \"" + setup + "\"").WaitForExit();
+            Process.Start("7za", "a \"" + zip + "\" \"" + setup + "\"").WaitForExit();
+            return Serve("BackupChainSetup.zip", File.ReadAllBytes(zip));
         }
 
         // Starts the program with the arguments, clicks the named button of its window (or closes the window)
