@@ -36,7 +36,7 @@ namespace UpdateInstaller
         {
             Step1NextButton.Enabled = false;
             CancelRequested = false;
-            bool Terminated = false;
+            bool MonitorRunning = false;
 
             Process[] RunningProcesses = Process.GetProcesses();
             if (RunningProcesses != null && RunningProcesses.Length > 0)
@@ -48,7 +48,7 @@ namespace UpdateInstaller
                         if (RunningProcesses[i] != null) RunningProcesses[i].Refresh();
                         if (RunningProcesses[i] != null && RunningProcesses[i].MainModule != null && RunningProcesses[i].MainModule.ModuleName != null && String.Compare(RunningProcesses[i].MainModule.ModuleName, "BackupChain.exe", true) == 0 && !RunningProcesses[i].HasExited)
                         {
-                            Terminated = true;
+                            MonitorRunning = true;
                             break;
                         }
                     }
@@ -58,7 +58,7 @@ namespace UpdateInstaller
                 }
             }
 
-            if (!Terminated)
+            if (!MonitorRunning)
             {
                 if (Program.commandLineArgs != null && Program.commandLineArgs.Length == 2)
                 {
